@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace StartApplication
+{
+  /// <summary>
+  /// Application entry; opens the main window.
+  /// </summary>
+  public partial class App : Application
+  {
+  }
+}
