@@ -6,8 +6,8 @@ using Microsoft.Win32;
 namespace DVR.Basics
 {
 	/// <summary>
-	/// Every operation catches its own exceptions and passes them to ShowErrorMessage, whose body
-	/// is empty, so failures surface only as null, the default, false or 0.
+	/// Every operation catches its own exceptions and passes them to ShowErrorMessage, which shows
+	/// them in a message box only when ShowError is set; failures give null, the default, false or 0.
 	/// </summary>
 	public class RegistryHelper
 	{
@@ -261,6 +261,10 @@ namespace DVR.Basics
 		}
 
       private void ShowErrorMessage(System.Exception e, string Title)
-      { }
+      {
+        if (_showError)
+          System.Windows.Forms.MessageBox.Show(e.Message, Title,
+            System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+      }
     }
 }
