@@ -63,6 +63,19 @@ namespace DVR.Tests
     }
 
     [Fact]
+    public void SetExistingIntSetsAnIntInAnExistingKeyAndWritesNothingElse()
+    {
+      // Mono keeps an opened key's values in the process, so the key is read only afterwards.
+      _registry.Write("Text", "abc");
+
+      Assert.True(_registry.SetExistingInt("Number", 42));
+      Assert.True(_registry.SetExistingInt("Other", "not an int"));
+
+      Assert.Equal(42, _registry.ReadInt("Number", -1));
+      Assert.Equal(2, _registry.ValueCount());
+    }
+
+    [Fact]
     public void DeleteKeyRemovesAValueAndFailsForAMissingOne()
     {
       _registry.Write("Text", "abc");
