@@ -37,6 +37,7 @@ namespace StartApplication
       {
         Process.Start("www.studio-vendor.example");
         Close();
+        return;
       }
 
       // When the registered version already matches, the main program starts at once and no window
@@ -45,6 +46,7 @@ namespace StartApplication
       {
         StartMainProc();
         Close();
+        return;
       }
 
       InitializeComponent();
