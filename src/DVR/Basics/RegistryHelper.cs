@@ -92,6 +92,10 @@ namespace DVR.Basics
 				ShowErrorMessage(e, "Reading registry " + KeyName);
 				return null;
 			}
+			finally
+			{
+				rk.Close();
+			}
 		}
     /// <summary>
     /// Only DWORD values, read back as int, are returned; strings, QWORDs and missing values give
@@ -117,6 +121,10 @@ namespace DVR.Basics
         ShowErrorMessage(e, "Reading registry " + KeyName);
         return defaultValue;
       }
+      finally
+      {
+        rk.Close();
+      }
       return defaultValue;
     }
     /// <summary>
@@ -131,9 +139,9 @@ namespace DVR.Basics
         RegistryKey rk = _baseRegistryKey ;
         RegistryKey sk1 = rk.CreateSubKey(_subKey);
         // Save the value
-        sk1.SetValue(KeyName, value);
+        using (sk1)
+          sk1.SetValue(KeyName, value);
 
-        sk1.Close();
         rk.Close();
 				return true;
 			}
@@ -190,7 +198,8 @@ namespace DVR.Basics
         RegistryKey rk = _baseRegistryKey.CreateSubKey(_subKey);
 				if (rk == null) return true;				
 				
-				rk.DeleteValue(KeyName);
+				using (rk)
+					rk.DeleteValue(KeyName);
         return true;
 			}
 
@@ -209,8 +218,12 @@ namespace DVR.Basics
 				// Setting
 				RegistryKey rk = _baseRegistryKey;
 				// A missing subkey counts as success.
-				if(rk.OpenSubKey(_subKey)!= null)
+				RegistryKey existing = rk.OpenSubKey(_subKey);
+				if(existing != null)
+				{
+					existing.Close();
 					rk.DeleteSubKeyTree(_subKey);
+				}
 				return true;
 			}
 
@@ -229,7 +242,8 @@ namespace DVR.Basics
 				RegistryKey rk = _baseRegistryKey.OpenSubKey(_subKey);
 				// A missing subkey gives 0, the same result as an empty subkey or an error.
 				if(rk != null)
-          return rk.SubKeyCount;
+          using (rk)
+            return rk.SubKeyCount;
         return 0;
 			}
 
@@ -248,7 +262,8 @@ namespace DVR.Basics
 				// Setting
 				RegistryKey rk = _baseRegistryKey.OpenSubKey(_subKey);
 				if(rk != null)
-          return rk.ValueCount;
+          using (rk)
+            return rk.ValueCount;
         return 0;
 			}
 
