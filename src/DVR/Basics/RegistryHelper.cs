@@ -166,12 +166,12 @@ namespace DVR.Basics
         {
           // The predefined current-user handle, so this method ignores _baseRegistryKey and always
           // writes below the current user.
-          int HKEY_CURRENT_USER = unchecked((int)0x80000001);
+          uint HKEY_CURRENT_USER = 0x80000001;
           IntPtr hKey = IntPtr.Zero;
           int i = (int)value;
           // Win32 return codes are not checked, so true means only that no exception occurred,
           // even if the key could not be opened.
-          RegOpenKeyA((uint)HKEY_CURRENT_USER, this._subKey, ref hKey);
+          RegOpenKeyA(HKEY_CURRENT_USER, this._subKey, ref hKey);
           // 4 is the byte length of a DWORD.
           RegSetValueEx(hKey, KeyName, IntPtr.Zero, RegistryValueKind.DWord, ref i, 4);
           RegCloseKey(hKey);
